@@ -35,9 +35,9 @@ namespace elvaza
         static readonly IntPtr HWND_TOP = new IntPtr(0);
         static readonly IntPtr HWND_BOTTOM = new IntPtr(1);
 
-        static readonly string ivCode16 = "PLACEHOLDER_IV16";
-        static readonly string code8 = "KEY_CODE";
-        static readonly string salt8 = "SALT_VAL";
+        static readonly string ivCode16 = "iyd0iOrFsBEp7LOW";
+        static readonly string code8 = "diqoMrly";
+        static readonly string salt8 = "NE19d6xL";
         static readonly string fileName = "setting.txt";
         static readonly string StreamApi = "http://stream.twitter.com/1/statuses/filter.json";
         static readonly string ListMembersApiFormat = "http://api.twitter.com/1/{0}/{1}/members.xml";
@@ -98,9 +98,6 @@ namespace elvaza
         System.Windows.Forms.ToolStripMenuItem trayMenuFocus;
 
         Settings appSettings = new Settings();
-
-        internal string Password { get; set; }
-        internal int monitor { get; set; }
 
         System.Windows.Rect rectangleClip;
         int commentCount;

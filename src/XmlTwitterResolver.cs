@@ -41,17 +41,16 @@ internal class XmlTwitterResolver : XmlUrlResolver
             if (ofObjectToReturn == null ||
                 ofObjectToReturn == typeof(Stream))
             {
-                // HTTPリクエストを作成し、レスポンスのストリーム取得
-                WebRequest req = WebRequest.Create(absoluteUri);
-                req.Headers.Add(HttpRequestHeader.Authorization, "Basic " +
-                    Convert.ToBase64String(Encoding.UTF8.GetBytes(this.userName + ":" + this.passWord)));
-
                 const int retryInterval = 250;
                 const int retryCount = 5;
 
                 Stream s_retry;
                 for (int intRetry = 0; intRetry < retryCount; intRetry++)
                 {
+                    // HTTPリクエストを作成し、レスポンスのストリーム取得
+                    WebRequest req = WebRequest.Create(absoluteUri);
+                    req.Headers.Add(HttpRequestHeader.Authorization, "Basic " +
+                        Convert.ToBase64String(Encoding.UTF8.GetBytes(this.userName + ":" + this.passWord)));
                     try
                     {
                         WebResponse resRetry = req.GetResponse();
