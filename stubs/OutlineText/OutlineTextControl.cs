@@ -27,7 +27,7 @@ namespace OutlineText
                 Text ?? "",
                 CultureInfo.CurrentUICulture,
                 FlowDirection.LeftToRight,
-                new Typeface(new FontFamily("Segoe UI"), FontStyles.Normal, Bold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal),
+                new Typeface(SystemFonts.MessageFontFamily, FontStyles.Normal, Bold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal),
                 FontSize,
                 Fill,
                 VisualTreeHelper.GetDpi(this).PixelsPerDip);
