@@ -35,9 +35,9 @@ namespace elvaza
         static readonly IntPtr HWND_TOP = new IntPtr(0);
         static readonly IntPtr HWND_BOTTOM = new IntPtr(1);
 
-        static readonly string ivCode16 = "iyd0iOrFsBEp7LOW";
-        static readonly string code8 = "diqoMrly";
-        static readonly string salt8 = "NE19d6xL";
+        static readonly string ivCode16 = Window2.ivCode16;
+        static readonly string code8 = Window2.code8;
+        static readonly string salt8 = Window2.salt8;
         static readonly string fileName = "setting.txt";
         static readonly string StreamApi = "http://stream.twitter.com/1/statuses/filter.json";
         static readonly string ListMembersApiFormat = "http://api.twitter.com/1/{0}/{1}/members.xml";

@@ -24,9 +24,9 @@ namespace elvaza
         internal int monitor { get; set; }
 
         // 設定用ビットスクランブル code
-        private static readonly string ivCode16 = "iyd0iOrFsBEp7LOW";
-        private static readonly string code8 = "diqoMrly";
-        private static readonly string salt8 = "NE19d6xL";
+        internal static readonly string ivCode16 = "iyd0iOrFsBEp7LOW";
+        internal static readonly string code8 = "diqoMrly";
+        internal static readonly string salt8 = "NE19d6xL";
 
         private Settings appSettings = new Settings();
 
