@@ -26,7 +26,7 @@ namespace elvaza
 
       private bool Update()
       {
-         const string    updateUrl = "http://updates.example/";
+         const string    updateUrl = "https://updates.example/";
          string    curPath = System.Windows.Forms.Application.StartupPath.ToString();
          const string    downloadPath = "";
          const string    fileName = "n2witter.exe";
@@ -45,13 +45,12 @@ namespace elvaza
          {
             // ネットからバージョン情報を取得
             string   newVer = getVersion(urlVer);
-            string   curVer = newVer.Replace(".", "");
+            Version  curVer = new Version(newVer.Trim());
 
             // 現行バージョンを取得
             Version  asmVer = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            string   _curVer = String.Format("{0}{1}{2}{3}", asmVer.Major, asmVer.Minor, asmVer.Build, asmVer.Revision);
             
-            if(Convert.ToInt32(_curVer) < Convert.ToInt32(curVer))
+            if(asmVer < curVer)
             {
                DialogResult d = System.Windows.Forms.MessageBox.Show(
                   String.Format("n2witter ver {0} now available! Update now?", newVer),

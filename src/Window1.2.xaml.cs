@@ -39,8 +39,8 @@ namespace elvaza
         static readonly string code8 = Window2.code8;
         static readonly string salt8 = Window2.salt8;
         static readonly string fileName = "setting.txt";
-        static readonly string StreamApi = "http://stream.twitter.com/1/statuses/filter.json";
-        static readonly string ListMembersApiFormat = "http://api.twitter.com/1/{0}/{1}/members.xml";
+        static readonly string StreamApi = "https://stream.twitter.com/1/statuses/filter.json";
+        static readonly string ListMembersApiFormat = "https://api.twitter.com/1/{0}/{1}/members.xml";
         static readonly string SpecialUsers = "sample_user";
         static readonly int CommentWait = 20;
         static readonly int MaximumUsers = 400;
@@ -105,10 +105,11 @@ namespace elvaza
         double beforeCol = -1;
         DateTime beforeTime = DateTime.Now;
 
-        internal Window1()
+        internal Window1(int monitor)
         {
+            this.monitor = monitor;
             InitializeComponent();
-            IntPtr hWnd = new WindowInteropHelper(this).Handle;
+            IntPtr hWnd = new WindowInteropHelper(this).EnsureHandle();
             uint nStyle = GetWindowLong(hWnd, GWL.STYLE);
             nStyle &= ~WS_CAPTION;
             SetWindowLong(hWnd, GWL.STYLE, nStyle);
@@ -117,6 +118,7 @@ namespace elvaza
             loadSetting();
             System.IO.MemoryStream ms = new System.IO.MemoryStream();
             elvaza.Properties.Resources.n2witter.Save(ms);
+            ms.Position = 0;
             Icon = System.Windows.Media.Imaging.BitmapFrame.Create(ms);
 
             buildTrayIcon();
@@ -165,6 +167,7 @@ namespace elvaza
 
             System.Threading.Thread.GetDomain().UnhandledException += new UnhandledExceptionEventHandler(Application_UnhandledException);
             thr = new Thread(new ThreadStart(addMessage));
+            thr.IsBackground = true;
             thr.Start();
         }
 
@@ -533,7 +536,7 @@ namespace elvaza
             }
 
             string tweet = "";
-            using (XmlReader reader = JsonReaderWriterFactory.CreateJsonReader(Encoding.Default.GetBytes(jsontext), XmlDictionaryReaderQuotas.Max))
+            using (XmlReader reader = JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(jsontext), XmlDictionaryReaderQuotas.Max))
             {
                 var resp = XElement.Load(reader);
                 try
@@ -549,7 +552,7 @@ namespace elvaza
             }
 
             string username = "";
-            using (XmlReader reader = JsonReaderWriterFactory.CreateJsonReader(Encoding.Default.GetBytes(jsontext), XmlDictionaryReaderQuotas.Max))
+            using (XmlReader reader = JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(jsontext), XmlDictionaryReaderQuotas.Max))
             {
                 var resp = XElement.Load(reader);
                 username = resp.Element("user").Element("screen_name").Value;
@@ -582,7 +585,7 @@ namespace elvaza
             }
 
             string URL = "";
-            using (XmlReader reader = JsonReaderWriterFactory.CreateJsonReader(Encoding.Default.GetBytes(jsontext), XmlDictionaryReaderQuotas.Max)) {
+            using (XmlReader reader = JsonReaderWriterFactory.CreateJsonReader(Encoding.UTF8.GetBytes(jsontext), XmlDictionaryReaderQuotas.Max)) {
                 var resp = XElement.Load(reader);
                 URL = resp.Element("user").Element("profile_image_url").Value;
                 URL = Regex.Replace(URL, "(normal|bigger).(jpg|jpeg|gif|png)", "normal.$2");
@@ -704,9 +707,9 @@ namespace elvaza
 
         void addMessage()
         {
-            while (true)
+            int errWaitMsec = 250;
+            while (!threadClosing)
             {
-                int errWaitMsec = 250;
                 string api = StreamApi;
                 if (appSettings.isOtherStreamMode)
                 {
@@ -733,6 +736,7 @@ namespace elvaza
                         sw.Write(bf, 0, bf.Length);
                         using (WebResponse wp = wr.GetResponse())
                         using (StreamReader sr = new StreamReader(wp.GetResponseStream())) {
+                            errWaitMsec = 250;
                             while (true)
                             {
                                 if (threadClosing)
@@ -797,6 +801,10 @@ namespace elvaza
                             {
                                 errWaitMsec = 10000;
                             }
+                            else
+                            {
+                                errWaitMsec *= 2;
+                            }
                             if (errWaitMsec > 99999)
                             {
                                 throw;
@@ -810,6 +818,14 @@ namespace elvaza
                             throw new WebException(e.Message + " / " + errbody);
                         }
                     }
+                    else
+                    {
+                        Thread.Sleep(errWaitMsec);
+                    }
+                }
+                catch (IOException)
+                {
+                    Thread.Sleep(errWaitMsec);
                 }
                 finally
                 {

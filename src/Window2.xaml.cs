@@ -37,6 +37,7 @@ namespace elvaza
             // アイコンの設定
             MemoryStream iconStream = new MemoryStream();
             Properties.Resources.n2witter.Save(iconStream);
+            iconStream.Position = 0;
             this.Icon = BitmapFrame.Create(iconStream);
 
             // タイトルにバージョンを表示
@@ -85,14 +86,21 @@ namespace elvaza
             }
 
             // 設定の保存
-            appSettings = settingDate;
+            try
+            {
+                appSettings = settingDate;
+            }
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
+            {
+                MessageBox.Show(ex.Message);
+                return;
+            }
             saveSetting();
 
             // 選択したモニタ全体にメイン画面を表示
-            Window1 mainWindow = new Window1();
+            Window1 mainWindow = new Window1(list_monitor.SelectedIndex);
             System.Windows.Forms.Screen screen = System.Windows.Forms.Screen.AllScreens[list_monitor.SelectedIndex];
             mainWindow.Password = txt_passWord.Password;
-            mainWindow.monitor = list_monitor.SelectedIndex;
             mainWindow.Top = screen.Bounds.Top;
             mainWindow.Left = screen.Bounds.Left;
             mainWindow.Width = screen.Bounds.Width;

@@ -33,8 +33,8 @@ internal class XmlTwitterResolver : XmlUrlResolver
             throw new ArgumentNullException("absoluteUri");
         }
 
-        // リソースがHTTP かつ キャッシュ機能を使用している場合
-        if (absoluteUri.Scheme == "http" && this.enableHttpCaching)
+        // リソースがHTTP(S) かつ キャッシュ機能を使用している場合
+        if ((absoluteUri.Scheme == "http" || absoluteUri.Scheme == "https") && this.enableHttpCaching)
         {
             // Streamのみを返す() を使用する場合
 
@@ -62,6 +62,7 @@ internal class XmlTwitterResolver : XmlUrlResolver
                         HttpWebResponse httpRes = wex_retry.Response as HttpWebResponse;
                         if (httpRes != null && httpRes.StatusCode == HttpStatusCode.Unauthorized)
                         {
+                            httpRes.Close();
                             // 間隔を250msに設定
                             System.Threading.Thread.Sleep(retryInterval);
                             continue;
