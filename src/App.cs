@@ -45,12 +45,12 @@ namespace elvaza
          {
             // ネットからバージョン情報を取得
             string   newVer = getVersion(urlVer);
-            Version  curVer = new Version(newVer.Trim());
+            Version  netVer = new Version(newVer.Trim());
 
             // 現行バージョンを取得
             Version  asmVer = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
             
-            if(asmVer < curVer)
+            if(asmVer < netVer)
             {
                DialogResult d = System.Windows.Forms.MessageBox.Show(
                   String.Format("n2witter ver {0} now available! Update now?", newVer),

@@ -50,7 +50,7 @@ namespace elvaza
         {
             // 設定の読み込み
             loadSetting();
-            settingDate = appSettings;
+            settingData = appSettings;
 
             if (Password != null)
             {
@@ -88,7 +88,7 @@ namespace elvaza
             // 設定の保存
             try
             {
-                appSettings = settingDate;
+                appSettings = settingData;
             }
             catch (Exception ex) when (ex is FormatException || ex is OverflowException)
             {
@@ -110,7 +110,7 @@ namespace elvaza
             Close();
         }
 
-        private Settings settingDate
+        private Settings settingData
         {
             get
             {
