@@ -27,7 +27,7 @@ namespace elvaza
       private bool Update()
       {
          const string    updateUrl = "https://updates.example/";
-         string    curPath = System.Windows.Forms.Application.StartupPath.ToString();
+         string    curPath = System.Windows.Forms.Application.StartupPath;
          const string    downloadPath = "";
          const string    fileName = "n2witter.exe";
          const string    fileNameNew = "n2witter.upgrade.exe";

@@ -138,10 +138,9 @@ namespace elvaza
 
             unchecked
             {
-                int seed = System.Environment.TickCount;
                 imageCache = new ImageCache();
                 imageCache.cacheExpires = appSettings.expireCacheMinutes;
-                rnd = new Random(seed);
+                rnd = new Random(System.Environment.TickCount);
             }
 
             Screen sc = Screen.AllScreens[monitor];
@@ -162,8 +161,7 @@ namespace elvaza
             }
 
             aesEncrypt ae = new aesEncrypt();
-            string pswd = ae.decrypt(appSettings.passWord, ivCode16, code8, salt8);
-            Password = pswd;
+            Password = ae.decrypt(appSettings.passWord, ivCode16, code8, salt8);
 
             System.Threading.Thread.GetDomain().UnhandledException += new UnhandledExceptionEventHandler(Application_UnhandledException);
             thr = new Thread(new ThreadStart(addMessage));
@@ -430,9 +428,7 @@ namespace elvaza
         {
             try
             {
-
-                string s = AppDomain.CurrentDomain.BaseDirectory;
-                string pathsave = s + "\\" + fileName;
+                string pathsave = AppDomain.CurrentDomain.BaseDirectory + "\\" + fileName;
                 using (StreamWriter sw = new StreamWriter(pathsave, false, Encoding.UTF8))
                 {
                     XmlSerializer sr = new XmlSerializer(typeof(Settings));
@@ -447,8 +443,7 @@ namespace elvaza
         {
             try
             {
-                string s = AppDomain.CurrentDomain.BaseDirectory;
-                string pathsave = s + "\\" + fileName;
+                string pathsave = AppDomain.CurrentDomain.BaseDirectory + "\\" + fileName;
                 if (File.Exists(pathsave))
                 {
                     using (StreamReader sr = new StreamReader(pathsave, Encoding.Default))
@@ -745,8 +740,7 @@ namespace elvaza
                                     System.Windows.Threading.Dispatcher.CurrentDispatcher.InvokeShutdown();
                                     return;
                                 }
-                                string jsonarg = "";
-                                jsonarg = sr.ReadLine();
+                                string jsonarg = sr.ReadLine();
                                 if (jsonarg == null)
                                 {
                                     break;

@@ -42,8 +42,7 @@ namespace elvaza
 
             // タイトルにバージョンを表示
             Version version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            string versionText = string.Format("  Ver {0}.{1}.{2}.{3}", version.Major, version.Minor, version.Build, version.Revision);
-            this.Title += versionText;
+            this.Title += string.Format("  Ver {0}.{1}.{2}.{3}", version.Major, version.Minor, version.Build, version.Revision);
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -145,8 +144,7 @@ namespace elvaza
                 if (txt_passWord.Password != "")
                 {
                     aesEncrypt encryptor = new aesEncrypt();
-                    byte[] encrypted = encryptor.encrypt(txt_passWord.Password, ivCode16, code8, salt8);
-                    settings.passWord = encrypted;
+                    settings.passWord = encryptor.encrypt(txt_passWord.Password, ivCode16, code8, salt8);
                 }
                 return settings;
             }
@@ -183,8 +181,7 @@ namespace elvaza
                 if (settings.passWord != null)
                 {
                     aesEncrypt encryptor = new aesEncrypt();
-                    string decrypted = encryptor.decrypt(settings.passWord, ivCode16, code8, salt8);
-                    txt_passWord.Password = decrypted;
+                    txt_passWord.Password = encryptor.decrypt(settings.passWord, ivCode16, code8, salt8);
                 }
             }
         }
@@ -193,8 +190,7 @@ namespace elvaza
         {
             try
             {
-                string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                string path = baseDirectory + "\\setting.txt";
+                string path = AppDomain.CurrentDomain.BaseDirectory + "\\" + fileName;
                 using (StreamWriter writer = new StreamWriter(path, false, Encoding.UTF8))
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(Settings));
@@ -210,8 +206,7 @@ namespace elvaza
         {
             try
             {
-                string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                string path = baseDirectory + "\\setting.txt";
+                string path = AppDomain.CurrentDomain.BaseDirectory + "\\" + fileName;
                 if (File.Exists(path))
                 {
                     using (StreamReader reader = new StreamReader(path, Encoding.Default))

@@ -74,7 +74,7 @@ internal class XmlTwitterResolver : XmlUrlResolver
                             throw;
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         // HTTPエラー以外はスローする
                         throw;
