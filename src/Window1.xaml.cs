@@ -43,7 +43,7 @@ namespace elvaza
         private int outlineThickness = 2;
 
         // フレームレートを指定
-        private int _int_frameRate = 20;
+        private int frameRate = 20;
 
         // 再取得をするURLの指定
         private string url_expireCachePolicy = "cache:default:revalidate";
